@@ -529,7 +529,7 @@ namespace AgentManager.BLL.Services
         /// Requests an access token with the credentials from _environments. Returns (true, token)
         /// on HTTP 200, otherwise (false, "") or (false, body).
         /// </summary>
-        public async Task<(bool, string)> SendGetAccessTokenAsync()
+        public async Task<(bool succes, string response)> SendGetAccessTokenAsync()
         {
             (string, System.Net.HttpStatusCode) result = (string.Empty, System.Net.HttpStatusCode.OK);
             bool isOkRequest = true;
@@ -770,7 +770,7 @@ namespace AgentManager.BLL.Services
         /// Queries licence status with the bearer token. The licence code is inserted into the
         /// query string without escaping.
         /// </summary>
-        public async Task<(bool, string)> SendCheckNodeLicenseRequestAsync(string token, string nodeLicense)
+        public async Task<(bool succes, string response)> SendCheckNodeLicenseRequestAsync(string token, string nodeLicense)
         {
             (string, System.Net.HttpStatusCode) result = (String.Empty, System.Net.HttpStatusCode.OK);
             bool isOkRequest = true;
@@ -845,7 +845,7 @@ namespace AgentManager.BLL.Services
         /// Posts registration data. A 200 response with an empty NodeGuid is only logged and still
         /// counts as success, so the caller receives the body.
         /// </summary>
-        public async Task<(bool, string)> SendRegistrationRequestAsync(string nodeLicense, string partitaIva, string pcName, string agentVersion, string internalIp, int communicationPort)
+        public async Task<(bool succes, string response)> SendRegistrationRequestAsync(string nodeLicense, string partitaIva, string pcName, string agentVersion, string internalIp, int communicationPort)
         {
             (string, System.Net.HttpStatusCode) result = (String.Empty, System.Net.HttpStatusCode.OK);
             bool isOkRequest = true;
@@ -907,7 +907,7 @@ namespace AgentManager.BLL.Services
             return (isOkRequest, result.Item1);
         }
 
-        public async Task<(bool, string)> SendCheckRegistrationRequestAsync(string nodeGuid)
+        public async Task<(bool succes, string response)> SendCheckRegistrationRequestAsync(string nodeGuid)
         {
             (string, System.Net.HttpStatusCode) result = (String.Empty, System.Net.HttpStatusCode.OK);
             bool isOkRequest = true;

@@ -13,7 +13,7 @@ namespace AgentManager.BLL.Tools
         /// <param name="ex">exception da formattare</param>
         /// <param name="description">descrizione da attribuire alla exception</param>
         /// <returns>Stringa contente il testo formattato</returns>
-        public static string LogException(Exception ex, string description)
+        public static string LogException(this Exception ex, string description)
         {
             // Walks at most three inner exceptions; deeper ones are dropped. Each entry ends with
             // CRLF.

@@ -56,9 +56,9 @@ namespace AgentManager.BLL.Tools
                 }
                 else
                 {
-                    // A zero timeout cancels the description call at once, so its exit code is not
-                    // checked and a failure here does not change the result.
-                    await RunProcessAsync(string.Format("description {0} \"{1}\"", serviceName, description), TimeSpan.FromSeconds(0));
+                    // The description gets the create's timeout; its exit code is not checked, so a
+                    // failure here does not change the result.
+                    await RunProcessAsync(string.Format("description {0} \"{1}\"", serviceName, description), TimeSpan.FromSeconds(3));
                 }
             }
             catch (Exception ex)
