@@ -71,7 +71,10 @@ namespace AgentsDashboard
             // below both read.
             var bl = CheckFirstInstallation();
             if (!bl)
+            {
                 MainArea.Content = new FirstInstallationNotFound();
+                return;
+            }
             RefreshListAgents();
 
             ConfigurationTabs configAgents = new ConfigurationTabs();
@@ -316,16 +319,16 @@ namespace AgentsDashboard
         }
 
         /// <summary>
-        /// Only Running counts as running. Pending and unknown states are neither stopped nor
+        /// Only Running counts as running. Stopped and unknown states are neither stopped nor
         /// restarted by the updates.
         /// </summary>
         bool IsRunning(StatusAgent status)
         {
             switch (status)
             {
-                case StatusAgent.None:
+                case StatusAgent.NotCompleted:
                     return false;
-                case StatusAgent.Pending:
+                case StatusAgent.Stopped:
                     return false;
                 case StatusAgent.Running:
                     return true;
@@ -335,15 +338,15 @@ namespace AgentsDashboard
         }
 
         /// <summary>
-        /// None and Pending count as stopped, and any other state does not.
+        /// NotCompleted and Stopped count as stopped, and any other state does not.
         /// </summary>
         bool IsStopped(StatusAgent status)
         {
             switch (status)
             {
-                case StatusAgent.None:
+                case StatusAgent.NotCompleted:
                     return true;
-                case StatusAgent.Pending:
+                case StatusAgent.Stopped:
                     return true;
                 case StatusAgent.Running:
                     return false;

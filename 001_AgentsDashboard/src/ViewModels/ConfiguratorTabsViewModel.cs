@@ -37,8 +37,8 @@ namespace AgentsDashboard.ViewModels
         #region commands
 
         /// <summary>
-        /// Bound command. It removes the Windows service through UnRegisterService and does not
-        /// unregister the agent from the node.
+        /// Bound command. It unregisters the agent from the node through
+        /// StartAutomaticUNRegistration.
         /// </summary>
         public ICommand ApplyAutomaticUNRegistration { get; private set; }
 
@@ -835,7 +835,7 @@ namespace AgentsDashboard.ViewModels
         {
             get
             {
-                return _valueCollaudoCountDown.Minutes;
+                return _maxDurationCollaudoCountDown.Minutes;
             }
             private set
             {
@@ -919,7 +919,7 @@ namespace AgentsDashboard.ViewModels
 
             ApplyAutomaticUNRegistration = new RelayCommand(async () =>
             {
-                await UnRegisterService();
+                await StartAutomaticUNRegistration();
             });
 
             agentRegisterService = new AgentRegisterService();
@@ -1005,7 +1005,7 @@ namespace AgentsDashboard.ViewModels
                       ))
                 {
                     // folders sdi, nosdi, not properly configurated : agent status = 0
-                    agentRegisterService.SendAgentStatus(StatusAgent.Misconfigured, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
+                    agentRegisterService.SendAgentStatus(StatusAgent.NotCompleted, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
                 }
                 else
                 {
@@ -1025,7 +1025,7 @@ namespace AgentsDashboard.ViewModels
                     // with missing folders.
                     if (isAutomaticRegistrationEnabledFlag)
                     {
-                        agentRegisterService.SendAgentStatus(StatusAgent.Misconfigured, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
+                        agentRegisterService.SendAgentStatus(StatusAgent.NotCompleted, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
                     }
                     else
                     {
@@ -1037,14 +1037,14 @@ namespace AgentsDashboard.ViewModels
                         if (checkStatus == null)
                         {
                             // windows service not registered :agent status= 0
-                            agentRegisterService.SendAgentStatus(StatusAgent.NotRegistered, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
+                            agentRegisterService.SendAgentStatus(StatusAgent.NotCompleted, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
                         }
                         else
                         {
                             switch (checkStatus.Value)
                             {
                                 case ServiceControllerStatus.Running:
-                                    agentRegisterService.SendAgentStatus(StatusAgent.Started, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
+                                    agentRegisterService.SendAgentStatus(StatusAgent.Running, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
                                     break;
 
                                 case ServiceControllerStatus.Stopped:
@@ -1053,7 +1053,7 @@ namespace AgentsDashboard.ViewModels
 
                                 // Pending and paused states are all reported as undetermined.
                                 default:
-                                    agentRegisterService.SendAgentStatus(StatusAgent.Undetermined, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
+                                    agentRegisterService.SendAgentStatus(StatusAgent.Unknown, !string.IsNullOrEmpty(groups[1].Value) ? Int32.Parse(groups[1].Value) : 0);
                                     break;
                             }
                         }
@@ -1382,7 +1382,7 @@ namespace AgentsDashboard.ViewModels
                 _token,
                 agentVersion,
                 PathInstallation,
-                NodeLicense,
+                nodeLicenseWithoutBlanks,
                 PartitaIva
                 );
 
@@ -1943,10 +1943,10 @@ namespace AgentsDashboard.ViewModels
             }
             else
             {
-                // For a running test, the display gets the elapsed time here until the next
-                // one-second countdown tick replaces it with the remaining time.
+                // For a running test, the display gets the remaining time, as the one-second
+                // countdown tick does.
                 if (_startTimesForCollaudo[Header].Status == CollaudoStates.Running)
-                    ValueCollaudoCountDown = DateTime.Now - _startTimesForCollaudo[Header].StartTime;
+                    ValueCollaudoCountDown = _maxDurationCollaudoCountDown - (DateTime.Now - _startTimesForCollaudo[Header].StartTime);
                 else
                     ValueCollaudoCountDown = TimeSpan.Zero;
             }

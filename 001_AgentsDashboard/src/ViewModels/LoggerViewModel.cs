@@ -28,15 +28,14 @@ namespace AgentsDashboard.ViewModels
          
         private void AddLogHandler(AddLogMessage obj)
         {
-            // "hh" is the 12-hour clock with no AM/PM marker, so 09:00 and 21:00 print the same,
-            // e.g. "05/03/24 09:15:02.123".
-            string datefmt = "dd/MM/yy hh:mm:ss.fff";
+            // "HH" is the 24-hour clock, e.g. "05/03/24 21:15:02.123".
+            string datefmt = "dd/MM/yy HH:mm:ss.fff";
             // Every message is appended to the whole log string, so it only grows, and each append
             // rebuilds the full text and raises one change notification. Types other than these
             // three are dropped.
             switch (obj.Type)
             {
-                case TypeMessage.Info:
+                case TypeMessage.Information:
                     LogAutomaticRegistration = string.Format("{0}[{1}] {2}: {3}\r\n", LogAutomaticRegistration,
                                              obj.Date.ToString(datefmt), "INFO", obj.Message);
                     break;

@@ -100,13 +100,13 @@ namespace AgentsDashboard.ViewModels
             // is logged as skipped.
             if (!isEnabledAutomaticRegistration)
             {
-                AddMessaggeToLogView("Refreshing root agent registration...", TypeMessage.Info);
+                AddMessaggeToLogView("Refreshing root agent registration...", TypeMessage.Information);
 
                 await agentRegisterService.SendRefreshGroupForAgentAsync(_environments.ServerDirectoryRestUriPath, nodeGuid, rootAgent.Version);
             }
             else
             {
-                AddMessaggeToLogView("Skip refreshing root agent registration...", TypeMessage.Info);
+                AddMessaggeToLogView("Skip refreshing root agent registration...", TypeMessage.Information);
             }
         }
 
