@@ -1,7 +1,9 @@
 using AgentManager.BLL.EventAggregator;
 using AgentManager.BLL.Services;
+using RemoteServices;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -13,7 +15,8 @@ namespace AgentManager.Tests
     /// <summary>
     /// Agent installations in a temp directory: a root "DATUM Agent" and numbered siblings, each
     /// with an Agent.exe that carries a file version and the three configuration files. It also
-    /// collects the log view's messages while it lives.
+    /// collects the log view's messages while it lives, and starts the remote services' stand-in
+    /// where the settings point.
     /// </summary>
     public sealed class AgentFolders : IDisposable
     {
@@ -32,6 +35,13 @@ namespace AgentManager.Tests
             "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><system.runtime.remoting><application><channels>" +
             "<channel ref=\"tcp\" port=\"1971\" /></channels></application></system.runtime.remoting></configuration>";
 
+        private static readonly Lazy<StandInServer> RemoteServicesStandIn = new Lazy<StandInServer>(() =>
+        {
+            var server = new StandInServer(new Uri(ConfigurationManager.AppSettings["ServerToken_UriPath"]).Port);
+            server.Start();
+            return server;
+        });
+
         public readonly List<AddLogMessage> Log = new List<AddLogMessage>();
         public readonly EventAggregator Aggregator;
         public readonly AgentRegisterService Service = new AgentRegisterService();
@@ -45,6 +55,7 @@ namespace AgentManager.Tests
             Aggregator = EventAggregator.GetInstance();
             SynchronizationContext.SetSynchronizationContext(context);
             Aggregator.RegisterHandler<AddLogMessage>(Log.Add);
+            _ = RemoteServicesStandIn.Value;
 
             Directory = Path.Combine(Path.GetTempPath(), "agents-" + Guid.NewGuid().ToString("N"));
             AddAgent(Root);

@@ -78,6 +78,7 @@ namespace AgentManager.Tests
 
                 await agents.Service.UpdateAgent(agents.Root, agent, "", "2.0.0.0");
 
+                Assert.Equal("Response Refresh Groups Request: ok", agents.Log.Last().Message);
                 Assert.Equal("new version", File.ReadAllText(Path.Combine(agent, "Program.dll")));
                 Assert.Equal(AgentFolders.AgentConfig, File.ReadAllText(Path.Combine(agent, "Agent.exe.config")));
                 Assert.Equal(AgentFolders.RemotingConfig, File.ReadAllText(Path.Combine(agent, "remoting.config")));

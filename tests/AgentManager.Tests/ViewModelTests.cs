@@ -195,5 +195,52 @@ namespace AgentManager.Tests
                 Assert.DoesNotContain(tabs.Agents.Log, m => m.Message.StartsWith("Send GetAccessToken Request"));
             });
         }
+    
+        [Fact]
+        public void Registration_IsRefusedAtTheLicenceCheckAndWritesNothing()
+        {
+            ConfigurationTabsModel.Run(async tabs =>
+            {
+                string agent = Path.Combine(tabs.Agents.Directory, "DATUM Agent01");
+                NodeInfoRegistrationManager.SaveInOutFolders(agent, false,
+                    new List<(string, string, string)> { (nameof(TypeFolder.In_NoSdi), tabs.Agents.Folder("nosdi"), "") }, new List<(string, string, string)>(),
+                    true, false, false, false, false);
+                string[] files = { "NodeInfoRegistration.json", "Agent.exe.config", "service.config" };
+                string[] before = files.Select(f => File.ReadAllText(Path.Combine(agent, f))).ToArray();
+                await tabs.Select("DATUM Agent01", 1);
+                Assert.True(tabs.ViewModel.IsEnabledAutomaticRegistration);
+                tabs.ViewModel.NodeLicense = "  LIC-0001 ";
+
+                await tabs.ViewModel.StartAutomaticRegistration();
+
+                Assert.Contains(tabs.Agents.Log, m => m.Message == "Response GetAccessToken Request: ok");
+                Assert.Contains(tabs.Agents.Log, m => m.Message.StartsWith(" Response Send Check NodeLicense Request:False"));
+                Assert.Equal(before, files.Select(f => File.ReadAllText(Path.Combine(agent, f))));
+                tabs.Agents.Service.GetInfoRegistration(agent, out string nodeGuid, out _, out _, out bool isEnabledAutomaticRegistration, out _, out _);
+                Assert.Equal((Guid.Empty.ToString(), true), (nodeGuid, isEnabledAutomaticRegistration));
+            }, "DATUM Agent01");
+        }
+
+        [Fact]
+        public void Unregistration_IsRefusedAtTheLicenceCheckAndClearsNothing()
+        {
+            ConfigurationTabsModel.Run(async tabs =>
+            {
+                string agent = Path.Combine(tabs.Agents.Directory, "DATUM Agent01");
+                string guid = Guid.NewGuid().ToString();
+                NodeInfoRegistrationManager.SaveNodeGuidName(agent, guid, "NODE-01");
+                NodeInfoRegistrationManager.SaveNodeLicense(agent, "LIC-0001");
+                string registration = File.ReadAllText(Path.Combine(agent, "NodeInfoRegistration.json"));
+                await tabs.Select("DATUM Agent01", 1);
+                Assert.True(tabs.ViewModel.IsEnabledAutomaticUNRegistration);
+
+                tabs.ViewModel.ApplyAutomaticUNRegistration.Execute(null);
+
+                await ConfigurationTabsModel.Until(() => tabs.Agents.Log.Any(m => m.Message.StartsWith(" Response Send Check NodeLicense Request:False")));
+                Assert.Equal("see Log below!", tabs.ViewModel.InfoRegistration);
+                Assert.Equal((guid, "LIC-0001"), (tabs.ViewModel.NodeGuid, tabs.ViewModel.NodeLicense));
+                Assert.Equal(registration, File.ReadAllText(Path.Combine(agent, "NodeInfoRegistration.json")));
+            }, "DATUM Agent01");
+        }
     }
 }

@@ -1,8 +1,11 @@
+using System.Configuration;
+
 namespace AgentManager.BLL.Tools
 {
     /// <summary>
-    /// Fixed endpoints and credentials for the remote services; the private setters are empty, so
-    /// each value is constant.
+    /// Endpoints and credentials for the remote services. The three addresses come from the
+    /// appSettings key of their own name when present, else from the code; the private setters are
+    /// empty.
     /// </summary>
     public static class _environments
     {
@@ -14,7 +17,7 @@ namespace AgentManager.BLL.Tools
         public static string ServerDirectoryRestUriPath
         {
             // Base path of the directory REST API, version 3.
-            get => "https://directory.service.example/directory_rest/api/v3";
+            get => ConfigurationManager.AppSettings["ServerDirectoryRestUriPath"] ?? "https://directory.service.example/directory_rest/api/v3";
             private set { }
         }
 
@@ -23,7 +26,7 @@ namespace AgentManager.BLL.Tools
         /// </summary>
         public static string ServerOpenBussinesUriPath
         {
-            get => "https://business.service.example";
+            get => ConfigurationManager.AppSettings["ServerOpenBussinesUriPath"] ?? "https://business.service.example";
             private set { }
         }
 
@@ -34,7 +37,7 @@ namespace AgentManager.BLL.Tools
         {
             // Token endpoint; the username, password, client name, secret and API name below are
             // the values sent to it.
-            get => "https://auth.service.example/api/token";
+            get => ConfigurationManager.AppSettings["ServerToken_UriPath"] ?? "https://auth.service.example/api/token";
             private set { }
         }
 
