@@ -3,6 +3,7 @@ using AgentManager.BLL.EventAggregator;
 using AgentManager.BLL.Models;
 using AgentManager.BLL.Tools;
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
@@ -153,7 +154,7 @@ namespace AgentManager.Tests
                 string guid = Guid.NewGuid().ToString();
                 NodeInfoRegistrationManager.SaveNodeGuidName(registered, guid, "NODE-01");
                 NodeInfoRegistrationManager.SaveInOutFolders(unregistered, false,
-                    new[] { (nameof(TypeFolder.In_NoSdi), agents.Folder("nosdi"), "") }.ToList(), new[] { (nameof(TypeFolder.In_NoSdi), "", "") }.Take(0).ToList(),
+                    new List<(string, string, string)> { (nameof(TypeFolder.In_NoSdi), agents.Folder("nosdi"), "") }, new List<(string, string, string)>(),
                     true, false, false, false, false);
 
                 agents.Service.GetInfoRegistration(registered, out string nodeGuid, out _, out _, out bool enabled, out _, out string info);
@@ -212,7 +213,7 @@ namespace AgentManager.Tests
         {
             using (var agents = new AgentFolders())
             {
-                var received = new System.Collections.Generic.List<ChangeInfoAgentMessage>();
+                var received = new List<ChangeInfoAgentMessage>();
                 Action<ChangeInfoAgentMessage> handler = agents.Aggregator.RegisterHandler<ChangeInfoAgentMessage>(received.Add);
 
                 agents.Service.SendAgentInfo("first", 3);
