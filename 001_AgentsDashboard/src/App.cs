@@ -30,9 +30,9 @@ namespace AgentsDashboard
                 .WriteTo.RollingFile(logpath)
                 .CreateLogger();
 
-            // Serilog internal errors are flushed and then raised as an exception instead of only
-            // being written to the self-log.
-            Serilog.Debugging.SelfLog.Enable(msg => { var message = $"SerilogInternalErrors\r\n{msg}"; Log.CloseAndFlush(); throw new Exception(message); });
+            // Serilog internal errors go to the trace output; the logger stays open and the
+            // logging call that met the error goes on.
+            Serilog.Debugging.SelfLog.Enable(msg => { var message = $"SerilogInternalErrors\r\n{msg}"; System.Diagnostics.Trace.WriteLine(message); });
         }
 
         private void Application_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -51,8 +51,10 @@ namespace AgentsDashboard
         /// <param name="message"></param>
         void LogUnhandledException(string message)
         {
-            // The file is opened in append mode, so earlier entries are kept.
+            // The file is opened in append mode, so earlier entries are kept; its folder is made
+            // when it is missing.
             string logFile = @"c:\temp\AgentDashboard_UnhandledExceptions.log";
+            Directory.CreateDirectory(Path.GetDirectoryName(logFile));
             using (var writer = new StreamWriter(logFile, true))
             {
                 writer.WriteLine(message);

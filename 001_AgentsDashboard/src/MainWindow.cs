@@ -159,13 +159,19 @@ namespace AgentsDashboard
         private async void BtnUpdateAgent_Click(object sender, RoutedEventArgs e)
         {
             _isMustRestart = false;
-            // Only index 0 is rejected here; the message treats that first item as no node.
-            if (this.lstbAgents.SelectedIndex == 0)
+            // No selection (-1) and the first item, the root, are both taken as no node.
+            if (this.lstbAgents.SelectedIndex <= 0)
             {
                 _vm.AddMessaggeToLogView("No Node selected!", TypeMessage.Information);
                 return;
             }
             var rootAgent = _vm.ListAgents.Where(a => a.IsRoot == true).FirstOrDefault();
+            if (rootAgent == null)
+            {
+                Log.Warning("No root agent to update from!");
+                _vm.AddMessaggeToLogView("No root agent to update from!", TypeMessage.Warning);
+                return;
+            }
 
             if (_vm.SelectedAgent.Version == rootAgent.Version)
             {

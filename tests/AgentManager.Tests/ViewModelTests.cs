@@ -183,6 +183,21 @@ namespace AgentManager.Tests
         }
 
         [Fact]
+        public void ServiceButtons_StopAPausedOrPendingService()
+        {
+            ConfigurationTabsModel.Run(async tabs =>
+            {
+                foreach (string status in new[] { "Paused", "PausePending", "ContinuePending" })
+                {
+                    tabs.ViewModel.StatusService = status;
+                    Assert.True(tabs.ViewModel.IsEnabledStop, status);
+                }
+                Assert.True(tabs.ViewModel.IsEnabledPause);
+                await Task.CompletedTask;
+            });
+        }
+
+        [Fact]
         public void Registration_WithAnEmptyLicence_StopsBeforeAnyRequest()
         {
             ConfigurationTabsModel.Run(async tabs =>

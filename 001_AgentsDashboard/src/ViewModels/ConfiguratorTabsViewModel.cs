@@ -730,8 +730,8 @@ namespace AgentsDashboard.ViewModels
             // StatusService holds a ServiceControllerStatus name such as "Running" or "Stopped",
             // or the not-registered text from its setter. These are plain, case-sensitive string
             // matches against those names.
-            IsEnabledStop = (new[] { "Running", "Pause", "Continue" }).Contains(StatusService);
-            IsEnabledPause = (new[] { "Running", "Continue" }).Contains(StatusService);
+            IsEnabledStop = (new[] { "Running", "Paused", "PausePending", "ContinuePending" }).Contains(StatusService);
+            IsEnabledPause = (new[] { "Running", "ContinuePending" }).Contains(StatusService);
             IsEnabledResume = StatusService == "Stopped";
             IsEnabledRegisterService = (new[] { "Service NOT Registered" }).Contains(StatusService);
             IsEnableEditService = IsEnabledRegisterService;
@@ -1664,7 +1664,7 @@ namespace AgentsDashboard.ViewModels
                 string msg = $"Send UnRegistration Request";
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
-                result = await PostURIAsync(uri, content);
+                result = await PostURIAsync(uri, content, _token);
 
                 // Only status 200 counts as success. Any other code, including other 2xx codes,
                 // returns false together with whatever body PostURIAsync read. On an exception the
