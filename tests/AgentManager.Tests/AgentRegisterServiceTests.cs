@@ -61,6 +61,18 @@ namespace AgentManager.Tests
                 NodeInfoRegistrationModel registration = NodeInfoRegistrationManager.LoadNodeInfoRegistration(second.PathInstallation);
                 Assert.Equal(("", ""), (registration.NodeGuid, registration.NodeName));
                 Assert.Empty(registration.FoldersIn);
+
+                // The root given as a relative path still sees the agents beside it.
+                string currentDirectory = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = agents.Directory;
+                try
+                {
+                    Assert.Equal(3, agents.Service.NewAgentDuplicator("DATUM Agent").Index);
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = currentDirectory;
+                }
             }
         }
 

@@ -1494,7 +1494,7 @@ namespace AgentsDashboard.ViewModels
                 if (!string.IsNullOrEmpty(nodeGuidInstalled))
                 {
                     //Checking registration
-                    var checkResponse = await agentRegisterService.SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(PathInstallation).NodeName);
+                    var checkResponse = await agentRegisterService.SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(PathInstallation).NodeGuid);
                 }
                 return;
             }
@@ -1589,7 +1589,7 @@ namespace AgentsDashboard.ViewModels
                 if (!string.IsNullOrEmpty(nodeName))
                 {
                     //Checking registration
-                    var checkResponse = await agentRegisterService.SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(PathInstallation).NodeName);
+                    var checkResponse = await agentRegisterService.SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(PathInstallation).NodeGuid);
                 }
                 return;
             }

@@ -373,15 +373,14 @@ namespace AgentManager.BLL.Services
                             return false;
 
                     // ErpPack folders are cross-checked as a set as well. The check runs whenever
-                    // FolderInErpPack is filled in, even if the two ErpPack output paths are
-                    // empty.
+                    // FolderInErpPack is filled in; an empty ErpPack output path is not compared.
                     if (isFolderInErpPackPresent)
                     {
                         if (fErpPack == folderInErpPack1 || fErpPack == folderOut1InErpPack1 || fErpPack == folderOut2InErpPack1)
                             return false;
-                        if (fErpPackCons == folderInErpPack1 || fErpPackCons == folderOut1InErpPack1 || fErpPackCons == folderOut2InErpPack1)
+                        if (!string.IsNullOrEmpty(fErpPackCons) && (fErpPackCons == folderInErpPack1 || fErpPackCons == folderOut1InErpPack1 || fErpPackCons == folderOut2InErpPack1))
                             return false;
-                        if (fErpNotify == folderInErpPack1 || fErpNotify == folderOut1InErpPack1 || fErpNotify == folderOut2InErpPack1)
+                        if (!string.IsNullOrEmpty(fErpNotify) && (fErpNotify == folderInErpPack1 || fErpNotify == folderOut1InErpPack1 || fErpNotify == folderOut2InErpPack1))
                             return false;
                     }
 
@@ -639,8 +638,8 @@ namespace AgentManager.BLL.Services
             string pcName = string.Empty;
             string internalIp = string.Empty;
             string motherBoardSerialNumber = string.Empty;
-            // Machine lookup failures are swallowed inside GetInfoMachine, so pcName and
-            // internalIp may still be empty when sent.
+            // Machine lookup failures are swallowed inside GetInfoMachine, which then fills
+            // pcName and internalIp with fallback values.
             GetInfoMachine(ref pcName, ref internalIp, ref motherBoardSerialNumber);
 
             int communicationPort = ConfigurationInfoManager.GetNodeRemotingFile(pathInstallation).Port;
@@ -679,15 +678,15 @@ namespace AgentManager.BLL.Services
             }
             //REGISTRATION
             (bool, string) registrationResponse = await SendRegistrationRequestAsync(nodeLicense, partitaIva, pcName, agentVersion, internalIp, communicationPort);
-            // On a failed registration, the stored node name is queried on the server, and the
-            // outcome only affects the log.
+            // On a failed registration while a node name is stored, the stored node GUID is
+            // queried on the server, and the outcome only affects the log.
             if (!registrationResponse.Item1) // CHECK registration license response 
             {
                 //CHECK REGISTRATION
                 string nodeName = NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeName;
                 if (!string.IsNullOrEmpty(nodeName))
                 {
-                    (bool, string) checkResponse = await SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeName);
+                    (bool, string) checkResponse = await SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeGuid);
                 }
                 return
                   new NodeRegistrationData
@@ -759,9 +758,9 @@ namespace AgentManager.BLL.Services
             {
                 infoMachine.ErrorMessage = ExceptionFormatter.LogException(e, "Unable get information from pc");
                 if (string.IsNullOrEmpty(pcName))
-                    infoMachine.PcName = "pc-generic";
+                    infoMachine.PcName = pcName = "pc-generic";
                 if (string.IsNullOrEmpty(internalIp))
-                    infoMachine.InternalIp = "0.0.0.0";
+                    infoMachine.InternalIp = internalIp = "0.0.0.0";
             }
             return infoMachine;
         }
@@ -1108,7 +1107,7 @@ namespace AgentManager.BLL.Services
         }
 
         /// <summary>
-        /// The UI is told the agent is Running regardless of the state read back.
+        /// The UI is told the state read back: Running, Stopped, or Unknown for any other.
         /// </summary>
         public async Task StartService(string serviceName, int Index)
         {
@@ -1118,7 +1117,7 @@ namespace AgentManager.BLL.Services
                statusService = WindowsServiceManager.CheckService(serviceName).ToString();
             });
             await t;
-            SendAgentStatus(StatusAgent.Running, Index);
+            SendAgentStatus(statusService == "Running" ? StatusAgent.Running : statusService == "Stopped" ? StatusAgent.Stopped : StatusAgent.Unknown, Index);
 
         }
 

@@ -64,12 +64,15 @@ namespace AgentManager.BLL.Tools
                 }
 
                 // The file is rewritten only after every node is updated in memory; a null
-                // encoding makes XmlTextWriter write UTF-8.
-                XmlTextWriter writer = new XmlTextWriter(fileName, null);
-                writer.Formatting = Formatting.Indented;
-                xmlD.WriteTo(writer);
-                writer.Flush();
-                writer.Close();
+                // encoding makes XmlTextWriter write UTF-8, and the writer is closed even when the
+                // write fails.
+                using (XmlTextWriter writer = new XmlTextWriter(fileName, null))
+                {
+                    writer.Formatting = Formatting.Indented;
+                    xmlD.WriteTo(writer);
+                    writer.Flush();
+                    writer.Close();
+                }
             }
             catch(Exception e)
             {
@@ -207,11 +210,13 @@ namespace AgentManager.BLL.Tools
 
                 // save xml file
                 // {
-                XmlTextWriter writer = new XmlTextWriter(fileName, null);
-                writer.Formatting = Formatting.Indented;
-                xmlD.WriteTo(writer);
-                writer.Flush();
-                writer.Close();
+                using (XmlTextWriter writer = new XmlTextWriter(fileName, null))
+                {
+                    writer.Formatting = Formatting.Indented;
+                    xmlD.WriteTo(writer);
+                    writer.Flush();
+                    writer.Close();
+                }
                 // }
 
                 return true;
@@ -266,11 +271,13 @@ namespace AgentManager.BLL.Tools
                 XmlNode nodeIsEncrypted = xmlD.SelectSingleNode("/ServiceConfig/ServiceAccount/IsPasswordEncrypted");
                 nodeIsEncrypted.InnerText = isPasswordEncrypted;
 
-                XmlTextWriter writer = new XmlTextWriter(fileName, null);
-                writer.Formatting = Formatting.Indented;
-                xmlD.WriteTo(writer);
-                writer.Flush();
-                writer.Close();
+                using (XmlTextWriter writer = new XmlTextWriter(fileName, null))
+                {
+                    writer.Formatting = Formatting.Indented;
+                    xmlD.WriteTo(writer);
+                    writer.Flush();
+                    writer.Close();
+                }
 
                 return true;
             }
@@ -302,11 +309,13 @@ namespace AgentManager.BLL.Tools
                 XmlNode node = xmlD.SelectSingleNode("/ServiceConfig/WebServer/Port");
                 node.InnerText = model.Port.ToString();
 
-                XmlTextWriter writer = new XmlTextWriter(fileName, null);
-                writer.Formatting = Formatting.Indented;
-                xmlD.WriteTo(writer);
-                writer.Flush();
-                writer.Close();
+                using (XmlTextWriter writer = new XmlTextWriter(fileName, null))
+                {
+                    writer.Formatting = Formatting.Indented;
+                    xmlD.WriteTo(writer);
+                    writer.Flush();
+                    writer.Close();
+                }
             }
             catch (Exception e)
             {
@@ -391,11 +400,13 @@ namespace AgentManager.BLL.Tools
                     node.Attributes["port"].Value = model.Port.ToString();
                 }
 
-                XmlTextWriter writer = new XmlTextWriter(fileName, null);
-                writer.Formatting = Formatting.Indented;
-                xmlD.WriteTo(writer);
-                writer.Flush();
-                writer.Close();
+                using (XmlTextWriter writer = new XmlTextWriter(fileName, null))
+                {
+                    writer.Formatting = Formatting.Indented;
+                    xmlD.WriteTo(writer);
+                    writer.Flush();
+                    writer.Close();
+                }
             }
             catch (Exception e)
             {

@@ -1,5 +1,6 @@
 using AgentManager.BLL.EventAggregator;
 using AgentManager.BLL.Models;
+using AgentManager.BLL.Utility;
 using System;
 using System.IO;
 
@@ -59,15 +60,15 @@ namespace AgentManager.BLL.Tools
             DirectoryInfo[] dirList = parent.GetDirectories(searchPattern);
             int numerazione = 0;
             bool isFreeNumeration = false;
-            // Picks the lowest n from 1 where neither the padded nor the unpadded name exists;
-            // with Agent01 and Agent02 present, n is 3.
+            // Picks the lowest n from 1 where neither the padded nor the unpadded name exists, in
+            // any letter case; with Agent01 and Agent02 present, n is 3.
             while (!isFreeNumeration)
             {
                 numerazione++;
                 bool isUsed = false;
                 foreach (DirectoryInfo directory in dirList)
                 {
-                    if (directory.FullName == $"{pathRootAgent}{GetAgentNumeration(numerazione)}" || directory.FullName == $"{pathRootAgent}{numerazione}")
+                    if (StringCompare.IsStringEqualInUpper(directory.FullName, $"{di.FullName}{GetAgentNumeration(numerazione)}") || StringCompare.IsStringEqualInUpper(directory.FullName, $"{di.FullName}{numerazione}"))
                     {
                         isUsed = true;
                         break;

@@ -133,10 +133,12 @@ namespace AgentManager.BLL.Tools
             Thread.Sleep(timeout);
 
             string output = processResult.StandardOutput.ReadToEnd();
+            processResult.WaitForExit();
 
-            // ExitCode is read after ReadToEnd, when the output stream has closed and the process
-            // is normally done.
-            return new ResultProcess(processResult.ExitCode, output);
+            // ExitCode is read once the output stream has closed and the process has exited; the
+            // process is then released.
+            using (processResult)
+                return new ResultProcess(processResult.ExitCode, output);
         }
 
         /// <summary>
@@ -187,8 +189,8 @@ namespace AgentManager.BLL.Tools
             bool result = true;
             try
             {
-                // Any start type other than "Automatic" or "Manual" becomes an empty value, giving
-                // "start= " with nothing after it.
+                // Any start type other than "Automatic", "Manual" or "Disabled" becomes an empty
+                // value, giving "start= " with nothing after it.
                 int exitCode = await RunProcessAsync(string.Format("config {0} start= {1}", serviceName, ConvertStartTypeServiceString(startType)), TimeSpan.FromSeconds(3));
                 //error 1060: The specified service does not exist as an installed service
                 if (exitCode != 0 && exitCode != 1060)
@@ -222,14 +224,16 @@ namespace AgentManager.BLL.Tools
         /// <returns></returns>
         private static string ConvertStartTypeServiceString(string startType)
         {
-            // Maps the ServiceStartMode names used by the UI to the sc keywords; "Disabled" and
-            // other values fall through to the empty default.
+            // Maps the ServiceStartMode names used by the UI to the sc keywords; other values
+            // fall through to the empty default.
             switch (startType)
             {
                 case "Automatic":
                     return "auto";
                 case "Manual":
                     return "demand";
+                case "Disabled":
+                    return "disabled";
                 default:
                     return "";
             }
@@ -242,7 +246,7 @@ namespace AgentManager.BLL.Tools
         public static ServiceControllerStatus? CheckService(string serviceName)
         {
             ServiceControllerStatus? result = null;
-            ServiceController sc = new ServiceController(serviceName);
+            using (ServiceController sc = new ServiceController(serviceName))
             try
             {
                 result = sc.Status;
@@ -263,7 +267,7 @@ namespace AgentManager.BLL.Tools
         {
             ServiceStartMode? result = null;
             // This controller is never used, because the start mode is read through WMI.
-            ServiceController sc = new ServiceController(serviceName);
+            using (ServiceController sc = new ServiceController(serviceName))
             try
             {
                 string startType = GetStartType(serviceName);
@@ -361,8 +365,8 @@ namespace AgentManager.BLL.Tools
                 // example a'b becomes a\'b.
                 string escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
                 string query = string.Format("SELECT StartMode FROM Win32_Service WHERE Name = '{0}'", escapedName);
-                ManagementObjectSearcher query1 = new ManagementObjectSearcher(query);
-                ManagementObjectCollection managementObjCollection = query1.Get();
+                using (ManagementObjectSearcher query1 = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection managementObjCollection = query1.Get())
                 foreach (ManagementObject managementObj in managementObjCollection)
                 {
                     result = managementObj["StartMode"].ToString();
@@ -388,7 +392,7 @@ namespace AgentManager.BLL.Tools
         public static bool StartService(string serviceName, int timeoutMilliseconds = 5*1000)
         {
             bool result = true;
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
@@ -417,7 +421,7 @@ namespace AgentManager.BLL.Tools
         public static bool StopService(string serviceName, int timeoutMilliseconds = 1000)
         {
             bool result = true;
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
@@ -445,7 +449,7 @@ namespace AgentManager.BLL.Tools
         public static bool PauseService(string serviceName, int timeoutMilliseconds = 1000)
         {
             bool result = true;
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
@@ -465,7 +469,7 @@ namespace AgentManager.BLL.Tools
         public static bool ContinueService(string serviceName, int timeoutMilliseconds = 1000)
         {
             bool result = true;
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
@@ -488,7 +492,7 @@ namespace AgentManager.BLL.Tools
         public static bool RefreshService(string serviceName)
         {
             bool result = true;
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 service.Refresh();
