@@ -197,7 +197,7 @@ namespace AgentManager.BLL.Services
             {
                 // The save runs on a worker thread, so the caller is not blocked by the
                 // configuration file write.
-                Task t = Task.Run(() =>
+                await Task.Run(() =>
                 {
                     result = NodeInfoRegistrationManager.SaveInOutFolders(
                         pathInstallation,
@@ -214,7 +214,6 @@ namespace AgentManager.BLL.Services
                         docAnalogiciEnable
                         );
                 });
-                await t;
             }
             else
             {
@@ -313,16 +312,11 @@ namespace AgentManager.BLL.Services
             // sit side by side in one root directory.
             DirectoryInfo allInstallations = inst.Parent;
             //AGENT
-            string searchPattern = $"{"DATUM Agent"}*";
+            string searchPattern = "DATUM Agent*";
             DirectoryInfo[] listAgents = allInstallations.GetDirectories(searchPattern);
-            //INDEX
-            Regex r = new Regex(@"DATUM Agent([0-9]*)");
 
             foreach (DirectoryInfo item in listAgents)
             {
-                //CHECK
-                GroupCollection groups = r.Match(item.Name).Groups;
-
                 if (item.Name != instName)
                 {
 
@@ -495,9 +489,6 @@ namespace AgentManager.BLL.Services
             string description = string.Empty;
 
             DirectoryInfo inst = new DirectoryInfo(agentFolderInstallation);
-            //CHECK
-            Regex r = new Regex(@"DATUM Agent([0-9]*)");
-            GroupCollection groups = r.Match(inst.Name).Groups;
 
             //DISPLAY NAME
             string servName = inst.Name.Replace(" ", "");
@@ -554,7 +545,7 @@ namespace AgentManager.BLL.Services
                 Uri uri = new Uri(completeServerUriPath);
 
                 //SEND REQUEST /////////////////////////////////////////////////////////////////////////
-                string msg = string.Format("Send GetAccessToken Request", new object[] { });
+                string msg = "Send GetAccessToken Request";
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
 
@@ -563,13 +554,13 @@ namespace AgentManager.BLL.Services
                 if (result.Item2 != System.Net.HttpStatusCode.OK)
                 {
                     isOkRequest = false;
-                    msg = string.Format("Response GetAccessToken Token not valid", new object[] { });
+                    msg = "Response GetAccessToken Token not valid";
                     Log.Error(msg);
                     AddMessaggeToLogView(msg, TypeMessage.Error);
                 }
                 else
                 {
-                    msg = string.Format("Response GetAccessToken Request: ok", new object[] { });
+                    msg = "Response GetAccessToken Request: ok";
                     Log.Information(msg);
                     AddMessaggeToLogView(msg, TypeMessage.Information);
 
@@ -780,7 +771,7 @@ namespace AgentManager.BLL.Services
                 Uri uri = new Uri(completeServerUriPath);
 
                 //SEND REQUEST /////////////////////////////////////////////////////////////////////////
-                string msg = string.Format("Send Check Registration Request", new object[] { });
+                string msg = "Send Check Registration Request";
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
                 result = await GetURIAsync(uri, token);
@@ -866,7 +857,7 @@ namespace AgentManager.BLL.Services
                 Uri uri = new Uri(completeServerUriPath);
 
                 //SEND REQUEST /////////////////////////////////////////////////////////////////////////
-                string msg = string.Format("Send Registration Request", new object[] { });
+                string msg = "Send Registration Request";
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
                 result = await PostURIAsync(uri, content);
@@ -881,13 +872,13 @@ namespace AgentManager.BLL.Services
                     // into (false, "").
                     if (Guid.Parse(((JValue)response["NodeGuid"]).ToString()) == System.Guid.Empty)
                     {
-                        msg = string.Format(" Response Registration Request\nNodeGuid EMPTY!", new object[] { });
+                        msg = " Response Registration Request\nNodeGuid EMPTY!";
                         Log.Error(msg);
                         AddMessaggeToLogView(msg, TypeMessage.Error);
                     }
                     else
                     {
-                        msg = string.Format("Response Registration Request: ok", new object[] { });
+                        msg = "Response Registration Request: ok";
                         Log.Information(msg);
                         AddMessaggeToLogView(msg, TypeMessage.Information);
                     }
@@ -918,7 +909,7 @@ namespace AgentManager.BLL.Services
                 Uri uri = new Uri(completeServerUriPath);
 
                 //SEND REQUEST /////////////////////////////////////////////////////////////////////////
-                string msg = string.Format("Send Check Registration Request", new object[] { });
+                string msg = "Send Check Registration Request";
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
                 result = await GetURIAsync(uri);
@@ -931,13 +922,13 @@ namespace AgentManager.BLL.Services
                     JObject response = JObject.Parse(result.Item1);
                     if (Guid.Parse(((JValue)response["NodeId"]).ToString()) == System.Guid.Empty)
                     {
-                        msg = string.Format(" Response Check Registration Request\nNodeId EMPTY!", new object[] { });
+                        msg = " Response Check Registration Request\nNodeId EMPTY!";
                         Log.Error(msg);
                         AddMessaggeToLogView(msg, TypeMessage.Error);
                     }
                     else
                     {
-                        msg = string.Format("Response Check Registration Request: ok", new object[] { });
+                        msg = "Response Check Registration Request: ok";
                         Log.Information(msg);
                         AddMessaggeToLogView(msg, TypeMessage.Information);
                     }
@@ -961,7 +952,7 @@ namespace AgentManager.BLL.Services
         /// </summary>
         public string GetServiceExecutablePath(string pathInstallation)
         {
-            return $"{pathInstallation}\\{"Agent.exe"}";
+            return $"{pathInstallation}\\Agent.exe";
         }
 
         /// <summary>
@@ -1056,7 +1047,7 @@ namespace AgentManager.BLL.Services
         private bool IsCorrectedNodeLicenseFormat(ref string nodeLicense)
         {
             char cTab = (char)9;
-            char cStx = (char)16;
+            char cDle = (char)16;
             char cDc3 = (char)19;
             char cWhiteSpace = (char)32;
 
@@ -1065,7 +1056,7 @@ namespace AgentManager.BLL.Services
             nodeLicense = nodeLicense.TrimStart(' ');
             nodeLicense = nodeLicense.TrimEnd(' ');
 
-            return ( (nodeLicense.IndexOf(cTab) == -1) && (nodeLicense.IndexOf(cStx) == -1) && (nodeLicense.IndexOf(cDc3) == -1) && (nodeLicense.IndexOf(cWhiteSpace) == -1) );
+            return ( (nodeLicense.IndexOf(cTab) == -1) && (nodeLicense.IndexOf(cDle) == -1) && (nodeLicense.IndexOf(cDc3) == -1) && (nodeLicense.IndexOf(cWhiteSpace) == -1) );
         }
 
         /// <summary>
@@ -1113,10 +1104,9 @@ namespace AgentManager.BLL.Services
         {
             WindowsServiceManager.StartService(serviceName, 4000);
             string statusService = string.Empty;
-            Task t = Task.Run(() => {
+            await Task.Run(() => {
                statusService = WindowsServiceManager.CheckService(serviceName).ToString();
             });
-            await t;
             SendAgentStatus(statusService == "Running" ? StatusAgent.Running : statusService == "Stopped" ? StatusAgent.Stopped : StatusAgent.Unknown, Index);
 
         }
@@ -1146,7 +1136,7 @@ namespace AgentManager.BLL.Services
                 string completeServerUriPath = string.Format("{0}/agent/refreshGroups", serverDirectoryRestUriPath);
                 Uri uri = new Uri(completeServerUriPath);
 
-                string msg = string.Format("Send Refresh Groups Request", new object[] { });
+                string msg = "Send Refresh Groups Request";
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
 
@@ -1157,7 +1147,7 @@ namespace AgentManager.BLL.Services
 
                 if (!IsOk)
                 {
-                    msg = string.Format("Response Refresh Groups Request: ERROR", new object[] { });
+                    msg = "Response Refresh Groups Request: ERROR";
                     Log.Error(msg);
                     AddMessaggeToLogView(msg, TypeMessage.Error);
                     return false;
@@ -1167,14 +1157,14 @@ namespace AgentManager.BLL.Services
 
                 if (result.Item2 != System.Net.HttpStatusCode.OK)
                 {
-                    msg = string.Format("Response Refresh Groups Request: ERROR", new object[] { });
+                    msg = "Response Refresh Groups Request: ERROR";
                     Log.Error(msg);
                     AddMessaggeToLogView(msg, TypeMessage.Error);
                     return false;
                 }
                 else
                 {
-                    msg = string.Format("Response Refresh Groups Request: ok", new object[] { });
+                    msg = "Response Refresh Groups Request: ok";
                     Log.Information(msg);
                     AddMessaggeToLogView(msg, TypeMessage.Information);
                     return true;

@@ -80,9 +80,8 @@ namespace AgentManager.BLL.Tools
 
             #region Copia dell'agent
 
-            string root = pathRootAgent;
             string pathAgent = $"{pathRootAgent}{GetAgentNumeration(numerazione)}";
-            DirectoryInfo source = new DirectoryInfo(root);
+            DirectoryInfo source = new DirectoryInfo(pathRootAgent);
             DirectoryInfo target = new DirectoryInfo(pathAgent);
 
             CopyDir.CopyAll(source, target);
@@ -105,7 +104,7 @@ namespace AgentManager.BLL.Tools
                 });
             // }
 
-            NodeInfoRegistrationManager.SaveNodeGuidName(pathAgent, NE_GUID: "", NE_Name: "");
+            NodeInfoRegistrationManager.SaveNodeGuidName(pathAgent, nodeGuid: "", nodeName: "");
 
             // Header is the new folder name, e.g. Agent03, and Index is the number chosen above.
             return new AgentInfo
@@ -137,10 +136,8 @@ namespace AgentManager.BLL.Tools
         {
             #region Copia dell'agent
 
-            string root = pathRootAgent;
-            string pathAgentTarget = pathAgent;
-            DirectoryInfo source = new DirectoryInfo(root);
-            DirectoryInfo target = new DirectoryInfo(pathAgentTarget);
+            DirectoryInfo source = new DirectoryInfo(pathRootAgent);
+            DirectoryInfo target = new DirectoryInfo(pathAgent);
 
             // Overwrites program files while keeping each agent's config and registration files.
             CopyDir.UpdateAll(source, target);

@@ -50,14 +50,14 @@ namespace AgentManager.BLL.Tools
             switch (systemErrorCode)
             {
                 case 5:
-                    mexError += $"Ex: ErrorCode:{systemErrorCode} - {"Accesso negato"}\r\n";
+                    mexError += $"Ex: ErrorCode:{systemErrorCode} - Accesso negato\r\n";
                     break;
 
                 case 1060:
-                    mexError += $"Ex: ErrorCode:{systemErrorCode} - {"Il servizio specificato non esiste come servizio installato"}\r\n";
+                    mexError += $"Ex: ErrorCode:{systemErrorCode} - Il servizio specificato non esiste come servizio installato\r\n";
                     break;
                 default:
-                    mexError += $"Ex: ErrorCode:{systemErrorCode}\r\n check list of error at \"{"https://docs.microsoft.com/it-it/windows/win32/debug/system-error-codes"}\"";
+                    mexError += $"Ex: ErrorCode:{systemErrorCode}\r\n check list of error at \"https://docs.microsoft.com/it-it/windows/win32/debug/system-error-codes\"";
                     break;
             }
 

@@ -68,7 +68,7 @@ namespace AgentManager.BLL.Tools
 
         public static string GetNetworkInterfaceInfo()
         {
-            List<NetworkInterfaceInfoModel> mbModels = new List<NetworkInterfaceInfoModel>();
+            List<NetworkInterfaceInfoModel> niModels = new List<NetworkInterfaceInfoModel>();
 
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
 
@@ -94,10 +94,10 @@ namespace AgentManager.BLL.Tools
                     niModel.IpAddressFamily = addressInfoItem.Address.AddressFamily.ToString();
                 }
 
-                mbModels.Add(niModel);
+                niModels.Add(niModel);
             }
 
-            return JsonConvert.SerializeObject(mbModels, Formatting.Indented);
+            return JsonConvert.SerializeObject(niModels, Formatting.Indented);
         }
 
         public static string GetNetworkInterfaceInfo_Up_Ethernet()

@@ -49,12 +49,12 @@ namespace AgentManager.BLL.Tools
             });
         }
 
-        public static bool SaveNodeGuidName(string path, string NE_GUID, string NE_Name)
+        public static bool SaveNodeGuidName(string path, string nodeGuid, string nodeName)
         {
             return Save(path, model =>
             {
-                model.NodeGuid = NE_GUID;
-                model.NodeName = NE_Name;
+                model.NodeGuid = nodeGuid;
+                model.NodeName = nodeName;
             });
         }
 

@@ -359,22 +359,15 @@ namespace AgentManager.BLL.Tools
         private static string GetStartType(string serviceName)
         {
             string result = string.Empty;
-            try
+            // Backslashes and single quotes are escaped for the WQL string literal; for
+            // example a'b becomes a\'b.
+            string escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
+            string query = string.Format("SELECT StartMode FROM Win32_Service WHERE Name = '{0}'", escapedName);
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection managementObjCollection = searcher.Get())
+            foreach (ManagementObject managementObj in managementObjCollection)
             {
-                // Backslashes and single quotes are escaped for the WQL string literal; for
-                // example a'b becomes a\'b.
-                string escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                string query = string.Format("SELECT StartMode FROM Win32_Service WHERE Name = '{0}'", escapedName);
-                using (ManagementObjectSearcher query1 = new ManagementObjectSearcher(query))
-                using (ManagementObjectCollection managementObjCollection = query1.Get())
-                foreach (ManagementObject managementObj in managementObjCollection)
-                {
-                    result = managementObj["StartMode"].ToString();
-                }
-            }
-            catch
-            {
-                throw;
+                result = managementObj["StartMode"].ToString();
             }
 
             // WMI reports "Auto" while ServiceStartMode uses "Automatic"; "Manual" and "Disabled"
