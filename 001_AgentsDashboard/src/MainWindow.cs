@@ -116,7 +116,7 @@ namespace AgentsDashboard
 
             // The copy runs off the UI thread so the busy indicator keeps animating. The fixed
             // 5-second wait happens before the list is reloaded.
-            var task = Task.Run(() =>
+            await Task.Run(() =>
             {
                 var rootAgent = _vm.ListAgents.Where(a => a.IsRoot == true).FirstOrDefault();
 
@@ -126,8 +126,6 @@ namespace AgentsDashboard
                 }
                 Thread.Sleep(5000);
             });
-
-            await task;
             RefreshListAgents();
 
             await Task.Run(async () => await _vm.UpdateTooltipAgents(-1, null));
@@ -146,7 +144,7 @@ namespace AgentsDashboard
             switch (mnu.Header as string)
             {
                 case "Info":
-                    string info = $"Agents Dashboard{Environment.NewLine}version {Assembly.GetExecutingAssembly().GetName().Version.ToString()}{Environment.NewLine} {Environment.NewLine}{'\u00A9'} 2021 DrariMex";
+                    string info = $"Agents Dashboard{Environment.NewLine}version {Assembly.GetExecutingAssembly().GetName().Version.ToString()}{Environment.NewLine} {Environment.NewLine}\u00A9 2021 DrariMex";
                     MessageBox.Show(info, "Agents Dashboard Version", MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
                 case "Exit":
@@ -201,7 +199,7 @@ namespace AgentsDashboard
             _vm.AddMessaggeToLogView("**** Start update of node \"" + _vm.SelectedAgent.Header + "\"", TypeMessage.Information);
             busyInd.IsBusy = true;
 
-            var task = Task.Run(async () =>
+            await Task.Run(async () =>
             {
                 if (IsRunning(_vm.SelectedAgent.Status))
                 {
@@ -226,8 +224,6 @@ namespace AgentsDashboard
                     _vm.StartAgent(_vm.SelectedAgent.Header, _vm.SelectedAgent.Index);
                 }
             });
-
-            await task;
 
             RefreshListAgents();
 
@@ -260,7 +256,7 @@ namespace AgentsDashboard
                     // There are three passes: stop every running agent, update all of them, then
                     // restart only the agents flagged as running. No agent restarts before every
                     // copy is done.
-                    var task = Task.Run(async () =>
+                    await Task.Run(async () =>
                     {
                     foreach (var dest in listToUpdate)
                         {
@@ -299,12 +295,10 @@ namespace AgentsDashboard
                         }
                     });
 
-                    await task;
-
                     RefreshListAgents();
                     // Not awaited, so the finish messages and the busy indicator reset happen
                     // before the tooltips are refreshed.
-                    var ask = Task.Run(async () => _vm.UpdateTooltipAgents(-1, null));
+                    _ = Task.Run(async () => _vm.UpdateTooltipAgents(-1, null));
                 }
 
                 Log.Information("**** Finish update of all nodes");

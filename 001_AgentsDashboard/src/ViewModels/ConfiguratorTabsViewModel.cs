@@ -295,13 +295,13 @@ namespace AgentsDashboard.ViewModels
             }
         }
 
-        private string _folderInDocAnalagoci;
+        private string _folderInDocAnalogici;
         public string FolderInDocAnalogici
         {
-            get { return _folderInDocAnalagoci; }
+            get { return _folderInDocAnalogici; }
             set
             {
-                _folderInDocAnalagoci = value;
+                _folderInDocAnalogici = value;
                 OnPropertyChanged("FolderInDocAnalogici");
             }
         }
@@ -932,7 +932,7 @@ namespace AgentsDashboard.ViewModels
             _timerCollaudoButtons.Tick += _timerCollaudoButtons_Tick;
         }
 
-        private string _roothPath = string.Empty;
+        private string _rootPath = string.Empty;
         /// <summary>
         /// This must receive the agents' installation folder before the status poll starts, because
         /// the tick throws on an empty root. The first tick runs synchronously, so statuses are
@@ -940,7 +940,7 @@ namespace AgentsDashboard.ViewModels
         /// </summary>
         public void SetRootPath(string rootPath)
         {
-            _roothPath = rootPath;
+            _rootPath = rootPath;
             _timerStatusAgents_Tick(null, null);
             _timerStatus.Start();
         }
@@ -958,11 +958,11 @@ namespace AgentsDashboard.ViewModels
         private void _timerStatusAgents_Tick(object sender, EventArgs e)
         {
             // check all instances of agents and status to rest Api control panel agents
-            if (string.IsNullOrEmpty(_roothPath))
+            if (string.IsNullOrEmpty(_rootPath))
                 throw new ApplicationException("ConfiguratorTabsViewModel: RootPath is EMPTY!! impossible check status");
 
             // take all agent folders
-            DirectoryInfo instanceAgentDir = new DirectoryInfo(_roothPath);
+            DirectoryInfo instanceAgentDir = new DirectoryInfo(_rootPath);
             // Siblings of the root whose names start with the root's name count as agents. For
             // example, a root named "Inst" matches "Inst", "Inst2" and "Inst10".
             string pattern = instanceAgentDir.Name;
@@ -1089,7 +1089,7 @@ namespace AgentsDashboard.ViewModels
             // IsEnabledAutomaticRegistration. GetWindowsService sets ServiceName from Header
             // before CheckService queries it. CheckCollaudo needs the fresh StatusService.
             IsBusy = true;
-            SelectedAgent = message as AgentInfo;
+            SelectedAgent = message;
             Header = message.Header;
 
             PathInstallation = message.PathInstallation;
@@ -1302,13 +1302,12 @@ namespace AgentsDashboard.ViewModels
             string serviceDisplayName = string.Empty;
             string serviceDescription = string.Empty;
             // I run this function asyncronously
-            Task task = Task.Run(async () =>
+            // The await returns to the UI thread, so the bound properties are assigned there.
+            await Task.Run(async () =>
             {
                 serviceDisplayName = await WindowsServiceManager.GetDisplayName(ServiceName);
                 serviceDescription = await WindowsServiceManager.GetDescription(ServiceName);
             });
-            // The await returns to the UI thread, so the bound properties are assigned there.
-            await task;
             ServiceDisplayName = serviceDisplayName;
             ServiceDescription = serviceDescription;
 
@@ -1801,20 +1800,18 @@ namespace AgentsDashboard.ViewModels
             // on it. A service that is not installed gives null for both, so StatusService becomes
             // the not-registered text and the start type falls back to "Automatic".
             ServiceControllerStatus? checkStatus = null;
-            Task task = Task.Run(() =>
+            await Task.Run(() =>
             {
                 checkStatus = WindowsServiceManager.CheckService(ServiceName);
             });
-            await task;
             StatusService = checkStatus?.ToString();
 
             ServiceStartMode? startTypeService = null;
             // I run this function asyncronously
-            task = Task.Run(() =>
+            await Task.Run(() =>
             {
                 startTypeService = WindowsServiceManager.CheckStartTypeService(ServiceName);
             });
-            await task;
 
             SelectedStartTypeService = startTypeService?.ToString();
         }
@@ -1840,11 +1837,10 @@ namespace AgentsDashboard.ViewModels
 
             string statusService = string.Empty;
 
-            Task task = Task.Run(() =>
+            await Task.Run(() =>
             {
                 statusService = WindowsServiceManager.CheckService(ServiceName).ToString();
             });
-            await task;
             StatusService = statusService;
             // Stopped is reported to the panel after the stop request, whatever status the check
             // returned.
@@ -2143,10 +2139,10 @@ namespace AgentsDashboard.ViewModels
                 Match g = regex.Match(fileName);
                 if (g.Success)
                 {
-                    GroupCollection md5RealGroup = regex.Match(fileName).Groups;
+                    GroupCollection stampGroups = g.Groups;
                     // The parsed stamp carries no time zone. It is compared with a start time
                     // taken from DateTime.Now, and the comparison ignores DateTimeKind.
-                    DateTime creationTime = DateTime.ParseExact(md5RealGroup[1].Value, "yyyyMMddHHmmssfffffff", System.Globalization.CultureInfo.InvariantCulture);
+                    DateTime creationTime = DateTime.ParseExact(stampGroups[1].Value, "yyyyMMddHHmmssfffffff", System.Globalization.CultureInfo.InvariantCulture);
                     if (creationTime >= startDate)
                         files.Add(fileName);
                 }

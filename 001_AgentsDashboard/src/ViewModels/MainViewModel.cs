@@ -140,18 +140,18 @@ namespace AgentsDashboard.ViewModels
             {
                 // Agents are matched by Index, not by list position. A message for an unknown
                 // index is ignored.
-                var changeAgentForRootManager = ListAgents.Where(ag => ag.Index == message.Index).FirstOrDefault();
+                var changedAgent = ListAgents.Where(ag => ag.Index == message.Index).FirstOrDefault();
 
-                if (changeAgentForRootManager != null)
-                    changeAgentForRootManager.Status = (StatusAgent)message.Status;
+                if (changedAgent != null)
+                    changedAgent.Status = (StatusAgent)message.Status;
             }
         }
 
         private void ChangeInfoHandler(ChangeInfoAgentMessage message)
         {
-            var changeAgentForRootManager = ListAgents.Where(ag => ag.Index == message.Index).FirstOrDefault();
-            if (changeAgentForRootManager != null)
-                changeAgentForRootManager.Info = message.Info;
+            var changedAgent = ListAgents.Where(ag => ag.Index == message.Index).FirstOrDefault();
+            if (changedAgent != null)
+                changedAgent.Info = message.Info;
         }
         #endregion
         #region CommandMethod
