@@ -1978,7 +1978,7 @@ namespace AgentsDashboard.ViewModels
             ValueCollaudoCountDown = _maxDurationCollaudoCountDown;
             StartCollaudoCountDown();
 
-            GenerateFileForClient2(Header);
+            GenerateCollaudoFileForClient(Header);
             StartCollaudoCheck();
         }
 
@@ -2088,7 +2088,7 @@ namespace AgentsDashboard.ViewModels
         /// agent's entry in the report, so both must change together. An existing file of the same
         /// name is overwritten.
         /// </summary>
-        private void GenerateFileForClient2(string header)
+        private void GenerateCollaudoFileForClient(string header)
         {
             string resourceFileName = $"fattura_collaudo_scarto.xml";
             string res = GetResourceTextFile(resourceFileName);
