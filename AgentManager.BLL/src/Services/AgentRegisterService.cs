@@ -771,7 +771,7 @@ namespace AgentManager.BLL.Services
                 Uri uri = new Uri(completeServerUriPath);
 
                 //SEND REQUEST /////////////////////////////////////////////////////////////////////////
-                string msg = "Send Check Registration Request";
+                string msg = string.Format("Send Check Registration Request", new object[] { });
                 Log.Information(msg);
                 AddMessaggeToLogView(msg, TypeMessage.Information);
                 result = await GetURIAsync(uri, token);
@@ -1047,7 +1047,7 @@ namespace AgentManager.BLL.Services
         private bool IsCorrectedNodeLicenseFormat(ref string nodeLicense)
         {
             char cTab = (char)9;
-            char cDle = (char)16;
+            char cStx = (char)16;
             char cDc3 = (char)19;
             char cWhiteSpace = (char)32;
 
@@ -1056,7 +1056,7 @@ namespace AgentManager.BLL.Services
             nodeLicense = nodeLicense.TrimStart(' ');
             nodeLicense = nodeLicense.TrimEnd(' ');
 
-            return ( (nodeLicense.IndexOf(cTab) == -1) && (nodeLicense.IndexOf(cDle) == -1) && (nodeLicense.IndexOf(cDc3) == -1) && (nodeLicense.IndexOf(cWhiteSpace) == -1) );
+            return ( (nodeLicense.IndexOf(cTab) == -1) && (nodeLicense.IndexOf(cStx) == -1) && (nodeLicense.IndexOf(cDc3) == -1) && (nodeLicense.IndexOf(cWhiteSpace) == -1) );
         }
 
         /// <summary>
